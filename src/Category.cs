@@ -1,0 +1,12 @@
+namespace LeanHeim;
+
+/// <summary>
+/// Groups features by kind.
+/// </summary>
+internal enum Category
+{
+    Performance,
+    Memory,
+    Graphics,
+    Diagnostics,
+}
