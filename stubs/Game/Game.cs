@@ -160,11 +160,13 @@ public class Player : Character
     void UpdateTeleport(float dt)
     {
         if (!m_teleporting) return;
+        if ((!m_distantTeleport || m_teleportTimer > 8f) && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        {
+            transform.position = m_teleportTargetPos;
+            transform.rotation = m_teleportTargetRot;
+            m_teleporting = false;
+        }
         m_teleportTimer += dt;
-        if ((m_distantTeleport && m_teleportTimer <= 8f) || !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
-        transform.position = m_teleportTargetPos;
-        transform.rotation = m_teleportTargetRot;
-        m_teleporting = false;
     }
 }
 

@@ -104,7 +104,7 @@ public class WearNTearUpdater : MonoBehaviour
         float time = Time.time;
         if (time >= m_nextWear)
         {
-            m_nextWear = time + 1f;
+            m_nextWear += 1f;
             foreach (WearNTear w in WearNTear.GetAllInstances().ToArray())
             {
                 w.UpdateWear();
