@@ -91,11 +91,9 @@ public static class GameWorld
         emission.rateOverDistanceMultiplier = rate / 10f;
         ParticleSystem.MainModule main = ps.main;
         main.maxParticles = maxParticles;
-        ParticleSystem.CollisionModule c = ps.collision;
+        ParticleSystem.SwitchModule c = ps.collision, l = ps.lights, t = ps.trails;
         c.enabled = collision;
-        ParticleSystem.LightsModule l = ps.lights;
         l.enabled = lights;
-        ParticleSystem.TrailModule t = ps.trails;
         t.enabled = trails;
         return go;
     }
@@ -123,7 +121,6 @@ public static class GameWorld
         for (int i = 0; i < 5; i++) Button("Tab" + i, tabs, new Vector2(-440f + 220f * i, 0f), "$settings_tab" + i);
 
         RectTransform toggle = Ui("Toggle", root, new Vector2(-300f, 200f), new Vector2(32f, 32f), typeof(Image), typeof(Toggle));
-        toggle.GetComponent<Toggle>().targetGraphic = toggle.GetComponent<Image>();
         Ui("Checkmark", toggle, Vector2.zero, new Vector2(24f, 24f), typeof(Image));
         Label(Ui("Label", toggle, new Vector2(136f, 0f), new Vector2(240f, 32f)), "$settings_vsync");
 

@@ -29,7 +29,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other) || (other == null && m_destroyed);
         public override int GetHashCode() => m_id;
-        public override string ToString() => name;
 
         /// <summary>Takes effect at the end of the frame.</summary>
         public static void Destroy(Object o)
@@ -149,8 +148,6 @@ namespace UnityEngine
             foreach (Type type in components)
                 if (type != typeof(RectTransform)) AddComponent(type);
         }
-
-        public GameObject() : this("New Game Object") { }
 
         internal GameObject(string name, bool active, int layer)
         {

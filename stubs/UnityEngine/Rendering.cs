@@ -39,7 +39,7 @@ namespace UnityEngine
     /// <summary>The project's layers: the engine's own and the game's.</summary>
     public static class LayerMask
     {
-        static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, "character", "piece", "terrain", null, "Default_small" };
+        static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, null, null, "Default_small" };
 
         public static int NameToLayer(string layerName) => System.Array.IndexOf(s_names, layerName);
     }
@@ -118,13 +118,13 @@ namespace UnityEngine
     {
         float m_rateOverTime, m_rateOverDistance;
         int m_maxParticles = 1000;
-        bool m_collision, m_lights, m_trails;
+        readonly bool[] m_switches = new bool[3];
 
         public EmissionModule emission => new EmissionModule(this);
         public MainModule main => new MainModule(this);
-        public CollisionModule collision => new CollisionModule(this);
-        public LightsModule lights => new LightsModule(this);
-        public TrailModule trails => new TrailModule(this);
+        public SwitchModule collision => new SwitchModule(m_switches, 0);
+        public SwitchModule lights => new SwitchModule(m_switches, 1);
+        public SwitchModule trails => new SwitchModule(m_switches, 2);
 
         public struct EmissionModule
         {
@@ -141,25 +141,13 @@ namespace UnityEngine
             public int maxParticles { get => m_ps.m_maxParticles; set => m_ps.m_maxParticles = value; }
         }
 
-        public struct CollisionModule
+        /// <summary>The collision, lights and trails modules: each only switched on or off here.</summary>
+        public struct SwitchModule
         {
-            readonly ParticleSystem m_ps;
-            internal CollisionModule(ParticleSystem ps) => m_ps = ps;
-            public bool enabled { get => m_ps.m_collision; set => m_ps.m_collision = value; }
-        }
-
-        public struct LightsModule
-        {
-            readonly ParticleSystem m_ps;
-            internal LightsModule(ParticleSystem ps) => m_ps = ps;
-            public bool enabled { get => m_ps.m_lights; set => m_ps.m_lights = value; }
-        }
-
-        public struct TrailModule
-        {
-            readonly ParticleSystem m_ps;
-            internal TrailModule(ParticleSystem ps) => m_ps = ps;
-            public bool enabled { get => m_ps.m_trails; set => m_ps.m_trails = value; }
+            readonly bool[] m_switches;
+            readonly int m_index;
+            internal SwitchModule(bool[] switches, int index) => (m_switches, m_index) = (switches, index);
+            public bool enabled { get => m_switches[m_index]; set => m_switches[m_index] = value; }
         }
     }
 
