@@ -121,14 +121,15 @@ public class LogicTests
         Player player = Player.m_localPlayer;
         var target = new Vector3(3000f, 0f, 3000f);
         player.TeleportTo(target, Quaternion.identity, true);
-        for (int i = 0; i < 200 && host.Count("Unloading unused assets (teleport)") == 0; i++) host.Frames(1, 0.1f);
+        // At 100 FPS the unload ends in a frame without a physics step, and the per-frame watchdog sees it first.
+        for (int i = 0; i < 1000 && host.Count("Unloading unused assets (teleport)") == 0; i++) host.Frames(1, 0.01f);
 
         Assert.True(player.IsTeleporting());
         player.transform.position = Vector3.zero;
-        host.Frames(1, 0.1f);
+        host.Frames(2, 0.01f);
         Assert.True(player.IsTeleporting());
         Assert.Equal(target, player.transform.position);
-        host.Frames(4, 0.1f);
+        host.Frames(10, 0.01f);
         Assert.False(player.IsTeleporting());
 
         player.TeleportTo(new Vector3(3010f, 0f, 3000f), Quaternion.identity, false);

@@ -41,6 +41,11 @@ namespace LeanHeim.Patches
         private static AsyncOperation _op;
         private static float _opStarted;
         private static bool _teleportHandled;
+        /// <summary>
+        /// Set once this teleport's unload has started, so an unload that the watchdog in Tick
+        /// dropped first, in a frame without a physics step, is not started again.
+        /// </summary>
+        private static bool _teleportCleanupStarted;
 
         // Deferred hourly cleanup.
         private static bool _hourlyPending;
@@ -92,6 +97,7 @@ namespace LeanHeim.Patches
             if (!Teleporting(__instance))
             {
                 _teleportHandled = false;
+                _teleportCleanupStarted = false;
                 return true;
             }
             // Short teleports and teleports already handled fall through to vanilla unchanged.
@@ -106,9 +112,10 @@ namespace LeanHeim.Patches
             if (TeleportTimer(__instance) > 8f && ZNetScene.instance != null &&
                 ZNetScene.instance.IsAreaReady(target))
             {
-                if (_op == null)
+                if (_op == null && !_teleportCleanupStarted)
                 {
                     StartCleanup("teleport");
+                    _teleportCleanupStarted = true;
                 }
                 // Also true on later frames of the same teleport while the started unload is still
                 // going; once it finishes or times out, the teleport is marked handled and vanilla
