@@ -218,12 +218,12 @@ public static class MonoUpdatersExtra
 {
     public static void CustomFixedUpdate(List<Character> characters, string profileScope, float deltaTime)
     {
-        foreach (Character c in characters.ToArray()) c.CustomFixedUpdate(deltaTime);
+        foreach (Character c in characters) c.CustomFixedUpdate(deltaTime);
     }
 
     public static void CustomLateUpdate(List<Heightmap> heightmaps, string profileScope, float deltaTime)
     {
-        foreach (Heightmap h in heightmaps.ToArray()) h.CustomLateUpdate(deltaTime);
+        foreach (Heightmap h in heightmaps) h.CustomLateUpdate(deltaTime);
     }
 }
 

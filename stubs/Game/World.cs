@@ -105,7 +105,7 @@ public class WearNTearUpdater : MonoBehaviour
         if (time >= m_nextWear)
         {
             m_nextWear += 1f;
-            foreach (WearNTear w in WearNTear.GetAllInstances().ToArray())
+            foreach (WearNTear w in WearNTear.GetAllInstances())
             {
                 w.UpdateWear();
                 w.UpdateSupport();

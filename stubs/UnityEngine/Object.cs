@@ -117,7 +117,7 @@ namespace UnityEngine
                     if (v is Object o && map.TryGetValue(o, out Object clone)) f.SetValue(c, clone);
                     else if (v is Events.UnityEventBase) f.SetValue(c, Activator.CreateInstance(v.GetType()));
                     else if (v is RectOffset r) f.SetValue(c, new RectOffset(r.left, r.right, r.top, r.bottom));
-                    else if (v is IList list && !(v is List<Transform>) && HoldsObjects(v.GetType()))
+                    else if (v is IList && HoldsObjects(v.GetType()))
                     {
                         IList copy = v is Array a ? (IList)a.Clone() : (IList)Activator.CreateInstance(v.GetType(), v);
                         for (int i = 0; i < copy.Count; i++)
