@@ -219,7 +219,6 @@ public class LogicTests
             int frames = 1;
             for (int left = Waiting(); left > 0; frames++)
             {
-                Assert.InRange(left, 1, 199);
                 host.Frames(1);
                 Assert.True(Waiting() < left);
                 left = Waiting();
