@@ -184,6 +184,7 @@ namespace LeanHeim.Patches
             if (_windowStart == 0f)
             {
                 _windowStart = now;
+                _windowStartGc = GC.CollectionCount(0);
                 return;
             }
             float span = now - _windowStart;

@@ -15,7 +15,7 @@ namespace LeanHeim.Patches;
 [HarmonyPatch]
 static class WearNTearPatches
 {
-    // Snow values closer than this step to the stored one are not written to the ZDO.
+    // Snow values between 0 and 1 closer than this step to the stored one are not written to the ZDO.
     private const float SnowWriteStep = 0.02f;
 
     /// <summary>
@@ -119,7 +119,7 @@ static class WearNTearPatches
     private static void SetFloat(ZDO zdo, int hash, float value)
     {
         if (_current != null && Settings.BuildingsEnabled.Value &&
-            Settings.SnowQuantizeWrites.Value && hash == ZDOVars.s_snow && value < 1f)
+            Settings.SnowQuantizeWrites.Value && hash == ZDOVars.s_snow && value > 0f && value < 1f)
         {
             float current = zdo.GetFloat(hash, 0f);
             // Example: stored 0.50 and new 0.515 differ by 0.015, below the 0.02 step, so nothing
