@@ -1,16 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
-using Component = UnityEngine.Component;
-using Debug = UnityEngine.Debug;
 
 namespace LeanHeim;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

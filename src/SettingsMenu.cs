@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace LeanHeim;
 

@@ -1,9 +1,7 @@
-using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using UnityEngine;
 using UnityEngine.Scripting;
-using Object = UnityEngine.Object;
 
 namespace LeanHeim.Patches
 {
