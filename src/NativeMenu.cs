@@ -925,7 +925,7 @@ namespace LeanHeim
                     sl.SetValueWithoutNotify(v);
                 }
                 Show(v);
-                ((Selectable)sl).interactable = active();
+                sl.interactable = active();
             }
         }
 
@@ -936,7 +936,7 @@ namespace LeanHeim
             {
                 // A click on a choice label turns its radio on only while the row is interactable;
                 // it never turns a radio off.
-                if (Target != null && ((Selectable)Target).IsInteractable())
+                if (Target != null && Target.IsInteractable())
                 {
                     Target.isOn = true;
                 }
@@ -1025,7 +1025,7 @@ namespace LeanHeim
                         {
                             t.SetIsOnWithoutNotify(be.Value);
                         }
-                        ((Selectable)t).interactable = state.sectionOn();
+                        t.interactable = state.sectionOn();
                     });
                     break;
                 }
@@ -1093,7 +1093,7 @@ namespace LeanHeim
             grp.Show(grp.get());
             grp.sl.onValueChanged.AddListener(grp.OnChanged);
 
-            Refreshers.Add(new Action(grp.Refresh));
+            Refreshers.Add(grp.Refresh);
         }
 
         // One radio button per allowed value, each in its own equally wide cell.
@@ -1170,7 +1170,7 @@ namespace LeanHeim
                 bool enabled = active();
                 foreach (var (value, radio) in radios)
                 {
-                    ((Selectable)radio).interactable = enabled;
+                    radio.interactable = enabled;
                     if (radio.isOn != (value == n.Value))
                     {
                         radio.SetIsOnWithoutNotify(value == n.Value);
@@ -1392,7 +1392,7 @@ namespace LeanHeim
             GameObject go = NewUI(name, parent);
             // The object stays inactive while text is set up, so TMP does not build its mesh with
             // default settings first.
-            go.gameObject.SetActive(false);
+            go.SetActive(false);
             TextMeshProUGUI t = go.AddComponent<TextMeshProUGUI>();
             TMP_Text tpl = _bodyT;
             t.font = tpl.font;
