@@ -57,7 +57,7 @@ namespace LeanHeim
         private static int _tab;
         private static bool _built;
         private static bool _failed;
-        private static Color TextColor = new Color(0.93f, 0.86f, 0.72f, 1f);
+        private static Color _textColor = new Color(0.93f, 0.86f, 0.72f, 1f);
         private static Color _tabNormalColor = new Color(0.93f, 0.86f, 0.72f, 1f);
         private static readonly Color Gold = new Color(1f, 0.72f, 0.36f);
         private static readonly List<Button> TabButtons = new List<Button>();
@@ -318,7 +318,7 @@ namespace LeanHeim
             // hidden template does not make every label hard to read.
             if (_bodyT.color.a > 0.9f)
             {
-                TextColor = _bodyT.color;
+                _textColor = _bodyT.color;
             }
             Plugin.Log.LogInfo("Menu: built from the game's own UI.");
             return true;
@@ -612,7 +612,7 @@ namespace LeanHeim
             // 7. Working area in panel coordinates: between the tab row and the
             //    bottom buttons, inset from the sides.
             float tabBottom = float.MaxValue;
-            float hdrTop = float.MinValue;
+            float buttonsTop = float.MinValue;
             tabL = float.MaxValue;
             tabR = float.MinValue;
             foreach (Button b in tabBtns)
@@ -627,10 +627,10 @@ namespace LeanHeim
                 ((RectTransform)b.transform).GetWorldCorners(corners);
                 // The highest top edge of the two bottom buttons is the lower limit of the working
                 // area.
-                hdrTop = Mathf.Max(hdrTop, corners[1].y);
+                buttonsTop = Mathf.Max(buttonsTop, corners[1].y);
             }
             Vector2 wLow = panelRt.InverseTransformPoint(new Vector3(tabL, tabBottom, 0f));
-            Vector2 wHigh = panelRt.InverseTransformPoint(new Vector3(tabR, hdrTop, 0f));
+            Vector2 wHigh = panelRt.InverseTransformPoint(new Vector3(tabR, buttonsTop, 0f));
             float areaL = wLow.x + 30f;
             float areaR = wHigh.x - 30f;
             // The top is inset from the tab row's bottom by ValueFlex (14) units.
@@ -868,7 +868,7 @@ namespace LeanHeim
                 }
                 lastOn = on;
                 lastChanged = changed;
-                lbl.color = on ? TextColor : DimText;
+                lbl.color = on ? _textColor : DimText;
                 lbl.text = changed ? label + ChangedMark : label;
             }
         }
@@ -1036,9 +1036,9 @@ namespace LeanHeim
                     AddSlider(row, o, range.MinValue, range.MaxValue,
                               () => f.Value, (v) => f.Value = v, state.sectionOn);
                     break;
-                case ConfigEntry<int> n when n.Description.AcceptableValues is AcceptableValueRange<int> recount:
+                case ConfigEntry<int> n when n.Description.AcceptableValues is AcceptableValueRange<int> range:
                     state.lbl = RowLabel(row, state.label);
-                    AddSlider(row, o, recount.MinValue, recount.MaxValue,
+                    AddSlider(row, o, range.MinValue, range.MaxValue,
                               () => n.Value, (v) => n.Value = Mathf.RoundToInt(v), state.sectionOn);
                     break;
                 case ConfigEntry<int> n when n.Description.AcceptableValues is AcceptableValueList<int> list:
@@ -1071,29 +1071,29 @@ namespace LeanHeim
         private static void AddSlider(GameObject row, Option o, float min, float max,
                                       Func<float> get, Action<float> set, Func<bool> active)
         {
-            var grp = new SliderBinding();
-            grp.o = o;
-            grp.min = min;
-            grp.max = max;
-            grp.get = get;
-            grp.set = set;
-            grp.active = active;
-            grp.sl = CloneSlider(row.transform);
-            Flex(grp.sl.gameObject, SliderFlex, SliderHeight());
-            grp.sl.minValue = grp.min;
-            grp.sl.maxValue = grp.max;
-            grp.sl.wholeNumbers = false;
+            var binding = new SliderBinding();
+            binding.o = o;
+            binding.min = min;
+            binding.max = max;
+            binding.get = get;
+            binding.set = set;
+            binding.active = active;
+            binding.sl = CloneSlider(row.transform);
+            Flex(binding.sl.gameObject, SliderFlex, SliderHeight());
+            binding.sl.minValue = binding.min;
+            binding.sl.maxValue = binding.max;
+            binding.sl.wholeNumbers = false;
 
-            grp.val = NewText("Value", row.transform, "", 24f, TextAlignmentOptions.Right);
-            grp.val.enableWordWrapping = false;
-            Flex(grp.val.gameObject, ValueFlex, LabelFlex);
+            binding.val = NewText("Value", row.transform, "", 24f, TextAlignmentOptions.Right);
+            binding.val.enableWordWrapping = false;
+            Flex(binding.val.gameObject, ValueFlex, LabelFlex);
 
-            grp.shown = float.NaN;
-            grp.sl.SetValueWithoutNotify(grp.get());
-            grp.Show(grp.get());
-            grp.sl.onValueChanged.AddListener(grp.OnChanged);
+            binding.shown = float.NaN;
+            binding.sl.SetValueWithoutNotify(binding.get());
+            binding.Show(binding.get());
+            binding.sl.onValueChanged.AddListener(binding.OnChanged);
 
-            Refreshers.Add(grp.Refresh);
+            Refreshers.Add(binding.Refresh);
         }
 
         // One radio button per allowed value, each in its own equally wide cell.
@@ -1101,12 +1101,12 @@ namespace LeanHeim
                                       AcceptableValueList<int> list, Func<bool> active)
         {
             GameObject table = NewUI("Choices", row.transform);
-            var vg = table.AddComponent<HorizontalLayoutGroup>();
-            vg.spacing = 0f;
-            vg.childAlignment = TextAnchor.MiddleLeft;
-            vg.childControlWidth = vg.childControlHeight = true;
-            vg.childForceExpandWidth = true;
-            vg.childForceExpandHeight = false;
+            var hg = table.AddComponent<HorizontalLayoutGroup>();
+            hg.spacing = 0f;
+            hg.childAlignment = TextAnchor.MiddleLeft;
+            hg.childControlWidth = hg.childControlHeight = true;
+            hg.childForceExpandWidth = true;
+            hg.childForceExpandHeight = false;
             Flex(table, 60f, LabelFlex);
 
             var radios = new List<(int, Toggle)>();
@@ -1400,7 +1400,7 @@ namespace LeanHeim
             t.fontStyle = tpl.fontStyle;
             t.enableAutoSizing = false;
             t.fontSize = heading ? tpl.fontSize * 1.2f : tpl.fontSize;
-            t.color = TextColor;
+            t.color = _textColor;
             t.alignment = align;
             t.enableWordWrapping = true;
             t.richText = true;

@@ -82,7 +82,7 @@ internal static class GpuPatches {
             _mipSaved = false;
         }
 
-        // ---- shared distance scale ----
+        // ---- LOD bias ----
         var lodBase = !gameJustApplied && _lodWritten >= 0f && Mathf.Approximately(QualitySettings.lodBias, _lodWritten)
             ? _lodBase : QualitySettings.lodBias;
         var lodScale = Settings.LodBiasScale.Value;
@@ -96,9 +96,9 @@ internal static class GpuPatches {
         // ---- shadow cascades ----
         var cascBase = !gameJustApplied && _cascWritten >= 0 && QualitySettings.shadowCascades == _cascWritten
             ? _cascBase : QualitySettings.shadowCascades;
-        var cascWant = Settings.ShadowCascades.Value;
+        var cascSetting = Settings.ShadowCascades.Value;
         // A cascade count of zero or below leaves the game's count.
-        var cascWanted = on && cascWant > 0 ? cascWant : cascBase;
+        var cascWanted = on && cascSetting > 0 ? cascSetting : cascBase;
         QualitySettings.shadowCascades = cascWanted;
         _cascBase = cascBase;
         _cascWritten = cascWanted;

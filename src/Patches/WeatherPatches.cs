@@ -38,9 +38,9 @@ static class WeatherPatches
     // Re-apply to every particle system under the environment manager.
     internal static void ReapplyAll()
     {
-        var envType = EnvMan.instance;
-        if (envType == null) return;
-        foreach (var ps in envType.GetComponentsInChildren<ParticleSystem>(true))
+        var envMan = EnvMan.instance;
+        if (envMan == null) return;
+        foreach (var ps in envMan.GetComponentsInChildren<ParticleSystem>(true))
             Apply(ps);
     }
 
