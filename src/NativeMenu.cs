@@ -633,8 +633,8 @@ namespace LeanHeim
             Vector2 wHigh = panelRt.InverseTransformPoint(new Vector3(tabR, buttonsTop, 0f));
             float areaL = wLow.x + 30f;
             float areaR = wHigh.x - 30f;
-            // The top is inset from the tab row's bottom by ValueFlex (14) units.
-            float areaTop = wLow.y - ValueFlex;
+            // The top is inset from the tab row's bottom by 14 units.
+            float areaTop = wLow.y - 14f;
             float areaBot = wHigh.y + 10f;
             // Below 300 units either way, the rows would be unreadable, so the menu is abandoned
             // and the caller falls back.
@@ -795,7 +795,7 @@ namespace LeanHeim
                     TMP_Text h = NewText("Header", _content, "<color=#FFB75B>" + pretty +
                                          "</color>  <size=70%><color=#" + TabColors[index] +
                                          ">[" + TabNames[index] + "]</color></size>", 30f, TextAlignmentOptions.Left, true);
-                    Size(h.gameObject, SliderFlex);
+                    Size(h.gameObject, 46f);
                 }
                 BuildRow(o, cat);
             }
@@ -991,7 +991,7 @@ namespace LeanHeim
             h.childForceExpandHeight = false;
             // Rows other than a section's own switch are indented.
             h.padding = new RectOffset(state.master ? 0 : 24, 0, 0, 0);
-            Size(row, LabelFlex);
+            Size(row, 40f);
             row.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
             // Anywhere on the row: the tip bar below the list shows the description
             // plus the recommended value.
@@ -1007,9 +1007,9 @@ namespace LeanHeim
                 {
                     Toggle t = CloneToggle(row.transform, state.label);
                     Size(t.gameObject, 36f, -1f, -1f, 36f);
-                    Size(NewUI("Gap", row.transform), LabelFlex, -1f, -1f, 12f);
+                    Size(NewUI("Gap", row.transform), 40f, -1f, -1f, 12f);
                     state.lbl = NewText("Label", row.transform, state.label, 24f, TextAlignmentOptions.Left);
-                    Flex(state.lbl.gameObject, 1f, LabelFlex);
+                    Flex(state.lbl.gameObject, 1f, 40f);
                     t.SetIsOnWithoutNotify(be.Value);
                     t.onValueChanged.AddListener((v) =>
                     {
@@ -1086,7 +1086,7 @@ namespace LeanHeim
 
             binding.val = NewText("Value", row.transform, "", 24f, TextAlignmentOptions.Right);
             binding.val.enableWordWrapping = false;
-            Flex(binding.val.gameObject, ValueFlex, LabelFlex);
+            Flex(binding.val.gameObject, ValueFlex, 40f);
 
             binding.shown = float.NaN;
             binding.sl.SetValueWithoutNotify(binding.get());
@@ -1107,7 +1107,7 @@ namespace LeanHeim
             hg.childControlWidth = hg.childControlHeight = true;
             hg.childForceExpandWidth = true;
             hg.childForceExpandHeight = false;
-            Flex(table, 60f, LabelFlex);
+            Flex(table, 60f, 40f);
 
             var radios = new List<(int, Toggle)>();
             // Every choice row has as many cells as the option with the most choices, so columns
@@ -1117,7 +1117,7 @@ namespace LeanHeim
             {
                 GameObject cell = NewUI("Cell", table.transform);
                 // Every cell gets the same width, so the columns line up across rows.
-                Flex(cell, 1f, LabelFlex);
+                Flex(cell, 1f, 40f);
                 if (i >= list.AcceptableValues.Length)
                 {
                     continue;
@@ -1140,7 +1140,7 @@ namespace LeanHeim
                 var trt = (RectTransform)txt.transform;
                 trt.anchorMin = Vector2.zero;
                 trt.anchorMax = Vector2.one;
-                trt.offsetMin = new Vector2(LabelFlex, 0f);
+                trt.offsetMin = new Vector2(40f, 0f);
                 trt.offsetMax = Vector2.zero;
 
                 // Set without notify, so building the row does not write config or mark it dirty.
@@ -1491,7 +1491,7 @@ namespace LeanHeim
             float h = ((RectTransform)_sliderT.transform).rect.height;
             // The template slider's height is used only if it is between 12 and 40; otherwise it
             // falls back to 28.
-            return h >= 12f && h <= LabelFlex ? h : 28f;
+            return h >= 12f && h <= 40f ? h : 28f;
         }
     }
 }
