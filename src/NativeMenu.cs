@@ -606,7 +606,7 @@ namespace LeanHeim
             // 6. Header text.
             if (header != null)
             {
-                header.text = "LeanHeim 0.8.2";
+                header.text = $"{Plugin.Name} {Plugin.Version}";
             }
 
             // 7. Working area in panel coordinates: between the tab row and the
